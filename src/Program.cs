@@ -55,8 +55,7 @@ namespace CalnoRio
                         if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + @"/cert/old"))
                             Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @"/cert/old");
                         string dstPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory + @"/cert/old", "pdd_virtasl_rmmg_rsr_rupar_puglia_it_" + year + ".cer");
-                        // File.Move throws if the same name already exists under cert/old, so a
-                        // certificate archived earlier and restored blocks the run.
+                        File.Delete(dstPath);
                         File.Move(srcPath, dstPath);
                     }
                 }
@@ -71,9 +70,7 @@ namespace CalnoRio
             }
             catch(Exception ex)
             {
-                // The relative path resolves against the current working directory, which may
-                // differ from the application folder used above.
-                File.AppendAllText("CalnoRio_errori.txt", ex.Message + Environment.NewLine);
+                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CalnoRio_errori.txt"), ex.Message + Environment.NewLine);
             }
             
         }
