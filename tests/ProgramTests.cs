@@ -33,18 +33,18 @@ namespace CalnoRio.Tests
         [Fact]
         public void ArchivesOldCertificatesWritesNewOneAndBlanksJavaServer()
         {
-            Run("");
+            Run(null);
             AssertArchived();
         }
 
         [Fact]
         public void TouchesNothingBeforeCutoffUnlessFixDayMovesIt()
         {
-            Run("faketime \"2020-10-27 13:00:00\" ");
+            Run("2020-10-27 13:00:00");
             AssertUntouched();
 
             SetValue("fix_day", 26);
-            Run("faketime \"2020-10-27 13:00:00\" ");
+            Run("2020-10-27 13:00:00");
             AssertArchived();
         }
 
@@ -52,7 +52,7 @@ namespace CalnoRio.Tests
         public void LogsBesideExeAndChangesNothingWhenFixDayIsNoDayOfOctober()
         {
             SetValue("fix_day", 32);
-            Run("");
+            Run(null);
             Assert.NotEmpty(File.ReadAllText(Path.Combine(appDir, "CalnoRio_errori.txt")));
             AssertUntouched();
         }
@@ -78,8 +78,12 @@ namespace CalnoRio.Tests
 
         private void Run(string fakeTime)
         {
-            string[] command = (fakeTime + "mono \"" + Path.Combine(appDir, "CalnoRio.exe") + "\"").Split(new[] { ' ' }, 2);
-            ProcessStartInfo start = new ProcessStartInfo(command[0], command[1]) { UseShellExecute = false, WorkingDirectory = NewFolder() };
+            string exe = "\"" + Path.Combine(appDir, "CalnoRio.exe") + "\"";
+            ProcessStartInfo start = fakeTime == null
+                ? new ProcessStartInfo("mono", exe)
+                : new ProcessStartInfo("faketime", "\"" + fakeTime + "\" mono " + exe);
+            start.UseShellExecute = false;
+            start.WorkingDirectory = NewFolder();
             using (Process process = Process.Start(start))
             {
                 Assert.True(process.WaitForExit(60000));
